@@ -3219,7 +3219,7 @@ public partial class MainWindow : Window
             }
 
             Hl7Component? component = repetition.Components.FirstOrDefault(c => IsInside(offset, c.StartInSegment, c.Length));
-            return component ?? repetition;
+            return (object?)component ?? repetition;
         }
 
         return field;

@@ -6,15 +6,6 @@ namespace HL7MllpTool.Dialogs;
 
 public partial class AboutDialog : Window
 {
-    public AboutDialog()
-    {
-        InitializeComponent();
-        Version.Text = "Version " + GetApplicationVersion();
-        LicenseCopyright.Text =
-            $"Lizenz: {ApplicationLicense.LicenceIndication}\n" +
-            $"{ApplicationLicense.Copyright}";
-    }
-
     /// <summary>
     /// The version comes from the informational version, or the assembly version if that is
     /// missing, or 0.0.0. Anything from "+" on is cut off, so "1.2.3+abc" shows as "1.2.3".
@@ -34,10 +25,5 @@ public partial class AboutDialog : Window
         return plusIndex >= 0
             ? informationalVersion.Substring(0, plusIndex)
             : informationalVersion;
-    }
-
-    private void CloseButton_Click(object sender, RoutedEventArgs e)
-    {
-        Close();
     }
 }
