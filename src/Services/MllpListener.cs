@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -15,12 +14,8 @@ public sealed class MllpListener : IDisposable
 {
     private readonly object _sync = new();
     private readonly ConcurrentDictionary<Guid, TaskCompletionSource<string>> _pendingAcks = new();
-    private readonly List<TcpClient> _clients = new();
-    private readonly List<Task> _connectionTasks = new();
     private IList<AckRule> _ackRules = new List<AckRule>();
-    private TcpListener? _listener;
-    private CancellationTokenSource? _stopSource;
-    private Task? _acceptTask;
+    private TcpConnectionHost? _host;
     private Encoding _encoding = Encoding.UTF8;
     private int _port;
 
@@ -51,16 +46,12 @@ public sealed class MllpListener : IDisposable
     /// </summary>
     public void Start(int port, Encoding encoding)
     {
-        if (_listener != null)
+        if (_host != null)
             throw new InvalidOperationException("Der Listener läuft bereits.");
 
-        var listener = new TcpListener(IPAddress.Any, port);
-        listener.Start();
-        _listener = listener;
         _port = port;
         _encoding = encoding;
-        _stopSource = new CancellationTokenSource();
-        _acceptTask = AcceptLoopAsync(listener, _stopSource.Token);
+        _host = new TcpConnectionHost(port, HandleConnectionAsync, message => Log?.Invoke(message));
         Log?.Invoke($"Listener lauscht auf 0.0.0.0:{port}.");
     }
 
@@ -70,23 +61,12 @@ public sealed class MllpListener : IDisposable
     /// </summary>
     public async Task StopAsync()
     {
-        TcpListener? listener = _listener;
-        if (listener == null)
+        TcpConnectionHost? host = _host;
+        if (host == null)
             return;
 
-        _listener = null;
-        _stopSource?.Cancel();
-        listener.Stop();
-        await (_acceptTask ?? Task.CompletedTask).ConfigureAwait(false);
-        Task[] tasks;
-        lock (_sync)
-        {
-            foreach (TcpClient client in _clients)
-                client.Dispose();
-            tasks = _connectionTasks.ToArray();
-        }
-
-        await Task.WhenAll(tasks).ConfigureAwait(false);
+        _host = null;
+        await host.StopAsync().ConfigureAwait(false);
         Log?.Invoke($"Listener auf Port {_port} gestoppt.");
     }
 
@@ -103,42 +83,8 @@ public sealed class MllpListener : IDisposable
 
     public void Dispose()
     {
-        _stopSource?.Cancel();
-        _listener?.Stop();
-        _listener = null;
-        lock (_sync)
-        {
-            foreach (TcpClient client in _clients)
-                client.Dispose();
-        }
-    }
-
-    private async Task AcceptLoopAsync(TcpListener listener, CancellationToken token)
-    {
-        while (!token.IsCancellationRequested)
-        {
-            TcpClient client;
-            try
-            {
-                client = await listener.AcceptTcpClientAsync(token).ConfigureAwait(false);
-            }
-            catch (Exception) when (token.IsCancellationRequested)
-            {
-                return;
-            }
-            catch (Exception exception)
-            {
-                Log?.Invoke($"Fehler beim Annehmen einer Verbindung auf Port {_port}: {exception.Message}");
-                continue;
-            }
-
-            lock (_sync)
-            {
-                _clients.Add(client);
-                _connectionTasks.RemoveAll(t => t.IsCompleted);
-                _connectionTasks.Add(Task.Run(() => HandleConnectionAsync(client, token)));
-            }
-        }
+        _host?.Close();
+        _host = null;
     }
 
     private async Task HandleConnectionAsync(TcpClient client, CancellationToken token)
@@ -166,12 +112,6 @@ public sealed class MllpListener : IDisposable
         catch (Exception exception)
         {
             Log?.Invoke($"Verbindung von {remote} abgebrochen: {exception.Message}");
-        }
-        finally
-        {
-            lock (_sync)
-                _clients.Remove(client);
-            client.Dispose();
         }
     }
 

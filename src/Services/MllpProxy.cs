@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using HL7MllpTool.Models;
@@ -14,12 +13,7 @@ public sealed class MllpProxy
 {
     private const string ClientToTarget = "Client → Ziel";
     private const string TargetToClient = "Ziel → Client";
-    private readonly object _sync = new();
-    private readonly List<TcpClient> _sockets = new();
-    private readonly List<Task> _sessionTasks = new();
-    private TcpListener? _listener;
-    private CancellationTokenSource? _stopSource;
-    private Task? _acceptTask;
+    private TcpConnectionHost? _host;
     private Encoding _encoding = Encoding.UTF8;
     private TimeSpan _timeout;
     private int _activeSessions;
@@ -30,7 +24,7 @@ public sealed class MllpProxy
 
     public event Action? StateChanged;
 
-    public bool IsRunning => _listener != null;
+    public bool IsRunning => _host != null;
 
     public int ListenPort { get; private set; }
 
@@ -45,19 +39,15 @@ public sealed class MllpProxy
     /// </summary>
     public void Start(int listenPort, string targetHost, int targetPort, Encoding encoding, TimeSpan timeout)
     {
-        if (_listener != null)
+        if (_host != null)
             throw new InvalidOperationException("Der Proxy läuft bereits.");
 
-        var listener = new TcpListener(IPAddress.Any, listenPort);
-        listener.Start();
         ListenPort = listenPort;
         TargetHost = targetHost;
         TargetPort = targetPort;
         _encoding = encoding;
         _timeout = timeout;
-        _stopSource = new CancellationTokenSource();
-        _listener = listener;
-        _acceptTask = AcceptLoopAsync(listener, _stopSource.Token);
+        _host = new TcpConnectionHost(listenPort, RunSessionAsync, message => Log?.Invoke(message));
         Log?.Invoke($"Proxy lauscht auf 0.0.0.0:{listenPort} und leitet an {targetHost}:{targetPort} weiter.");
         StateChanged?.Invoke();
     }
@@ -67,53 +57,14 @@ public sealed class MllpProxy
     /// </summary>
     public async Task StopAsync()
     {
-        TcpListener? listener = _listener;
-        if (listener == null)
+        TcpConnectionHost? host = _host;
+        if (host == null)
             return;
 
-        _listener = null;
-        _stopSource?.Cancel();
-        listener.Stop();
-        await (_acceptTask ?? Task.CompletedTask).ConfigureAwait(false);
-        Task[] tasks;
-        lock (_sync)
-        {
-            foreach (TcpClient socket in _sockets)
-                socket.Dispose();
-            tasks = _sessionTasks.ToArray();
-        }
-
-        await Task.WhenAll(tasks).ConfigureAwait(false);
+        _host = null;
+        await host.StopAsync().ConfigureAwait(false);
         Log?.Invoke("Proxy gestoppt.");
         StateChanged?.Invoke();
-    }
-
-    private async Task AcceptLoopAsync(TcpListener listener, CancellationToken token)
-    {
-        while (!token.IsCancellationRequested)
-        {
-            TcpClient client;
-            try
-            {
-                client = await listener.AcceptTcpClientAsync(token).ConfigureAwait(false);
-            }
-            catch (Exception) when (token.IsCancellationRequested)
-            {
-                return;
-            }
-            catch (Exception exception)
-            {
-                Log?.Invoke("Fehler beim Annehmen einer Verbindung: " + exception.Message);
-                continue;
-            }
-
-            lock (_sync)
-            {
-                _sockets.Add(client);
-                _sessionTasks.RemoveAll(t => t.IsCompleted);
-                _sessionTasks.Add(Task.Run(() => RunSessionAsync(client, token)));
-            }
-        }
     }
 
     private async Task RunSessionAsync(TcpClient client, CancellationToken token)
@@ -122,8 +73,6 @@ public sealed class MllpProxy
         string clientEndpoint = client.Client.RemoteEndPoint?.ToString() ?? "unbekannt";
         string targetEndpoint = TargetHost + ":" + TargetPort;
         var target = new TcpClient();
-        lock (_sync)
-            _sockets.Add(target);
         Interlocked.Increment(ref _activeSessions);
         StateChanged?.Invoke();
         Log?.Invoke($"Session {sessionId.ToString("N")[..8]}: Client {clientEndpoint} verbunden.");
@@ -188,14 +137,7 @@ public sealed class MllpProxy
         }
         finally
         {
-            lock (_sync)
-            {
-                _sockets.Remove(client);
-                _sockets.Remove(target);
-            }
-
             target.Dispose();
-            client.Dispose();
         }
 
         Log?.Invoke($"Session {sessionId.ToString("N")[..8]} beendet: {reason}");

@@ -54,7 +54,7 @@ public sealed class UpdateService
         {
             manifest = JsonSerializer.Deserialize<UpdateManifest>(await HttpClient.GetStringAsync(_manifestUrl).ConfigureAwait(false));
         }
-        catch (Exception exception) when (exception is HttpRequestException or JsonException or TaskCanceledException or InvalidOperationException)
+        catch (Exception exception)
         {
             throw new InvalidOperationException("Das Update-Manifest konnte nicht geladen werden: " + exception.Message, exception);
         }

@@ -167,6 +167,26 @@ public class MllpTests
     }
 
     [Fact]
+    public async Task Listener_StopEndsPendingWaitsAndOpenConnections()
+    {
+        int port = FreePort();
+        var received = new TaskCompletionSource<ReceivedHl7Message>(TaskCreationOptions.RunContinuationsAsynchronously);
+        MllpListener listener = StartListener(port, l =>
+        {
+            l.AutoAckEnabled = false;
+            l.MessageReceived += m => received.TrySetResult(m);
+        });
+        Task<SendResult> waiting = Send(port, Message("ADT^A01", "STOP1"));
+        ReceivedHl7Message message = await received.Task.WaitAsync(Timeout);
+
+        await listener.StopAsync().WaitAsync(Timeout);
+
+        Assert.Contains("gestoppt", message.Status);
+        Assert.False(listener.HasPendingAck(message.Id));
+        await Assert.ThrowsAnyAsync<IOException>(() => waiting);
+    }
+
+    [Fact]
     public async Task Listener_StartOnBoundPortThrows()
     {
         int port = FreePort();
