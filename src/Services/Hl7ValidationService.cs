@@ -418,7 +418,7 @@ public sealed class Hl7ValidationService
     /// characters.
     /// </summary>
     private static string Shorten(string? value, int max) => !string.IsNullOrEmpty(value) && value.Length > max ? value.Substring(0, max - 1) + "…" : value ?? string.Empty;
-    private static bool WildcardMatch(string value, string pattern)
+    internal static bool WildcardMatch(string value, string pattern)
     {
         // An empty pattern matches everything; only * and ? are wildcards, all other characters
         // match literally and case is ignored, e.g. "2.5*" matches "2.5.1".

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net.Sockets;
 using System.Text;
-using System.Text.RegularExpressions;
 using HL7MllpTool.Models;
 
 namespace HL7MllpTool.Services;
@@ -144,7 +143,7 @@ public sealed class MllpListener : IDisposable
         Log?.Invoke($"Nachricht {message.DisplayMessageType} (MSH-10={message.ControlId}) von {remote} empfangen.");
         if (AutoAckEnabled)
         {
-            AckRule? rule = _ackRules.FirstOrDefault(r => r.IsEnabled && WildcardMatch(message.DisplayMessageType, r.MessagePattern));
+            AckRule? rule = _ackRules.FirstOrDefault(r => r.IsEnabled && Hl7ValidationService.WildcardMatch(message.DisplayMessageType, r.MessagePattern));
             string ackCode = rule?.AckCode ?? AutomaticAckCode;
             int delay = Math.Max(0, rule?.DelayMilliseconds ?? AutomaticAckDelayMilliseconds);
             message.AckDelayMilliseconds = delay;
@@ -199,14 +198,5 @@ public sealed class MllpListener : IDisposable
         message.Status = status;
         MessageUpdated?.Invoke(message);
         Log?.Invoke($"ACK {ackCode} für MSH-10={message.ControlId} an {message.RemoteEndpoint} gesendet.");
-    }
-
-    /// <summary>
-    /// '*' and '?' are wildcards, everything else matches literally and case is ignored.
-    /// </summary>
-    private static bool WildcardMatch(string value, string pattern)
-    {
-        var regex = "^" + Regex.Escape(string.IsNullOrWhiteSpace(pattern) ? "*" : pattern.Trim()).Replace("\\*", ".*").Replace("\\?", ".") + "$";
-        return Regex.IsMatch(value ?? string.Empty, regex, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     }
 }
