@@ -25,7 +25,17 @@ public sealed class Hl7ValidationProfileService
         try
         {
             var profiles = LoadDocument(_profilesPath);
-            var legacyProfiles = LoadDocument(_legacyProfilesPath);
+            IList<Hl7ValidationProfile> legacyProfiles;
+            try
+            {
+                legacyProfiles = LoadDocument(_legacyProfilesPath);
+            }
+            catch
+            {
+                // an unreadable legacy file must not hide the current profiles
+                legacyProfiles = new List<Hl7ValidationProfile>();
+            }
+
             if (profiles.Count == 0 && legacyProfiles.Count == 0)
             {
                 return new List<Hl7ValidationProfile>();
@@ -43,10 +53,18 @@ public sealed class Hl7ValidationProfileService
             }
 
             // Writing the merged list into the current file migrates legacy profiles. The legacy
-            // file is left in place, and duplicates are filtered out again on the next load.
+            // file is left in place, and duplicates are filtered out again on the next load, which
+            // also retries a migration whose save failed.
             if (legacyProfiles.Count > 0)
             {
-                Save(merged);
+                try
+                {
+                    Save(merged);
+                }
+                catch
+                {
+                    // the merged profiles are still shown when the file cannot be written
+                }
             }
 
             return merged;

@@ -1,3 +1,4 @@
+using System.Reflection;
 using HL7MllpTool.Models;
 using HL7MllpTool.Services;
 
@@ -65,6 +66,16 @@ public sealed class StorageTests : IDisposable
         service.Export(loaded, file);
         Hl7ValidationProfile imported = service.Import(file);
         Assert.Equal((loaded.Id, "Labor", 1, 1), (imported.Id, imported.Name, imported.SegmentRuleCount, imported.FieldRuleCount));
+
+        // A legacy file with invalid XML keeps the current profiles; a failed migration save keeps the legacy ones.
+        string current = Path.Combine(_folder, "HL7MllpTool", "validation-profiles.xml");
+        string legacy = (string)typeof(Hl7ValidationProfileService).GetField("_legacyProfilesPath", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(service)!;
+        Directory.CreateDirectory(Path.GetDirectoryName(legacy)!);
+        File.WriteAllText(legacy, "<kaputt");
+        Assert.Equal("Labor", Assert.Single(new Hl7ValidationProfileService().Load()).Name);
+        File.Move(current, legacy, overwrite: true);
+        Directory.CreateDirectory(current);
+        Assert.Equal("Labor", Assert.Single(new Hl7ValidationProfileService().Load()).Name);
     }
 
     [Fact]
