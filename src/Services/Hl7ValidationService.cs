@@ -54,6 +54,9 @@ public sealed class Hl7ValidationService
         else if (!result.VersionRecognized)
             Add(result, document, Hl7IssueSeverity.Warning, "Version", "MSH-12", $"HL7-Version '{result.Hl7Version}' ist dem Validator nicht als Standardversion bekannt. Generische Regeln werden trotzdem angewendet.", FindSegment(document, "MSH"), FindField(document, "MSH", 12));
 
+        // Profile names and data types are written onto the document before the field checks,
+        // so the data-type pass below uses the profile types.
+        if (customProfile is not null) ApplyProfileMetadata(document, customProfile);
         ValidateKnownFieldDataTypes(document, result);
 
         var standard = GetStandardDefinition(result.MessageType);
@@ -75,9 +78,6 @@ public sealed class Hl7ValidationService
         if (customProfile is not null)
         {
             result.CustomProfile = customProfile.Name;
-            // Profile names and data types are written onto the document before the field checks,
-            // so the data-type pass below uses the profile types.
-            ApplyProfileMetadata(document, customProfile);
             ValidateProfileApplicability(document, result, customProfile);
             ValidateSegmentRules(document, result, customProfile.SegmentRules, customProfile.EnforceSegmentOrder, customProfile.AllowUnknownSegments, "Profil");
             ValidateProfileFields(document, result, customProfile);
