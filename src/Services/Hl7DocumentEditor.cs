@@ -61,6 +61,8 @@ namespace HL7MllpTool.Services
             var builder = new List<string>();
             foreach (var repetition in repetitions)
             {
+                // Missing repetitions become empty slots, so repetitions 1 and 3 give "a~~c".
+                while (builder.Count < repetition.Key - 1) builder.Add(string.Empty);
                 // Gaps become empty components; for example, components 1 and 3 give "a^^c".
                 var values = new string[repetition.Max(r => Math.Max(1, r.Component))];
                 foreach (var row in repetition)
