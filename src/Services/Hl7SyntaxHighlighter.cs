@@ -77,6 +77,7 @@ public sealed class Hl7SyntaxHighlighter
             if (c == document.EscapeCharacter)
             {
                 FlushNormal(paragraph, text, buffer, i - buffer);
+                buffer = i;
                 var end = text.IndexOf(document.EscapeCharacter, i + 1);
                 if (end >= 0)
                 {
