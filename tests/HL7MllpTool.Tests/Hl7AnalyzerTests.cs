@@ -113,7 +113,7 @@ public class Hl7AnalyzerTests
         profile.FieldRules.Add(new Hl7FieldRule { SegmentName = "PID", FieldNumber = 2, Name = "Interne ID", Required = true });
         profile.FieldRules.Add(new Hl7FieldRule { SegmentName = "PID", FieldNumber = 3, MaxLength = 10 });
         profile.FieldRules.Add(new Hl7FieldRule { SegmentName = "PID", FieldNumber = 7, DataType = "DT" });
-        profile.FieldRules.Add(new Hl7FieldRule { SegmentName = "PID", FieldNumber = 8, Name = "Geschlecht", MaxRepetitions = 1 });
+        profile.FieldRules.Add(new Hl7FieldRule { SegmentName = "PID", FieldNumber = 8, Name = "Geschlecht", MaxRepetitions = 1, DataType = "NM" });
         Hl7Document document = Parse(
             "MSH|^~\\&|A|B|C|D|20240101||ADT^A01|1|P|2.5\rPV1|1|I\rPID|1||12345^^^HOSP^MR||Muster^Max||20241301|M~F\rOBX|1|ST|X||y");
 
@@ -127,6 +127,7 @@ public class Hl7AnalyzerTests
         Assert.Contains(result.Issues, i => i.Category == "Länge" && i.Address == "PID-3");
         Assert.Contains(result.Issues, i => i.Category == "Profil-Datentyp" && i.Address == "PID-7");
         Assert.Contains(result.Issues, i => i.Category == "Kardinalität" && i.Address == "PID-8");
+        Assert.Contains(result.Issues, i => i.Category == "Datentyp" && i.Address == "PID-8" && i.Message.Contains("NM"));
         Assert.Equal("Geschlecht", Field(document, "PID", 8).Name);
         Assert.DoesNotContain(result.Issues, i => i.Address is "MSH" or "PV1");
     }
@@ -167,5 +168,7 @@ public class Hl7AnalyzerTests
             new Hl7ComponentEditorRow { Repetition = 1, Component = 1, Value = "a" }
         };
         Assert.Equal("a^^c~x", Hl7DocumentEditor.BuildValueFromComponentRows(rows, '^', '~'));
+        rows[0].Repetition = 3;
+        Assert.Equal("a^^c~~x", Hl7DocumentEditor.BuildValueFromComponentRows(rows, '^', '~'));
     }
 }
