@@ -50,7 +50,7 @@ public partial class MainWindow : Window
     private readonly Hl7ValidationService _hl7ValidationService = new Hl7ValidationService();
     private readonly Hl7ValidationProfileService _hl7ValidationProfileService = new Hl7ValidationProfileService();
     private readonly DispatcherTimer _analyzerAutoAnalyzeTimer = new DispatcherTimer();
-    private readonly Services.UpdateService _updateService = new Services.UpdateService();
+    private readonly UpdateService _updateService = new UpdateService();
     private Hl7Document? _analyzerDocument;
     private Hl7ValidationResult? _analyzerValidationResult;
     private Hl7Field? _analyzerSelectedField;
@@ -127,11 +127,11 @@ public partial class MainWindow : Window
     {
         try
         {
-            HelpDocumentViewer.Document = Services.MarkupHelpService.LoadEmbeddedHelp();
+            HelpDocumentViewer.Document = MarkupHelpService.LoadEmbeddedHelp();
         }
         catch (Exception exception)
         {
-            HelpDocumentViewer.Document = Services.MarkupHelpService.CreateErrorDocument(exception.Message);
+            HelpDocumentViewer.Document = MarkupHelpService.CreateErrorDocument(exception.Message);
             AppendLog("Markup-Hilfe konnte nicht geladen werden: " + exception.Message);
         }
     }
@@ -259,7 +259,7 @@ public partial class MainWindow : Window
             // The app shuts down right after the installer starts, while the finally block still
             // runs. Any failure before this point is shown as a failed check.
             UpdateService.StartInstaller(installerPath);
-            System.Windows.Application.Current.Shutdown();
+            Application.Current.Shutdown();
         }
         catch (Exception exception)
         {
@@ -567,7 +567,7 @@ public partial class MainWindow : Window
         {
             var encoding = GetEncoding(SenderEncodingComboBox);
             string rawText = encoding.GetString(File.ReadAllBytes(dialog.FileName));
-            SenderMessageTextBox.Text = ToEditorText(Services.Hl7Parser.Normalize(rawText));
+            SenderMessageTextBox.Text = ToEditorText(Hl7Parser.Normalize(rawText));
             SenderAckTextBox.Clear();
             SetStatus("HL7-Datei geladen: " + dialog.FileName);
             AppendLog("Datei geladen: " + dialog.FileName);
@@ -619,10 +619,10 @@ public partial class MainWindow : Window
             return false;
         }
 
-        HL7MllpTool.Models.Hl7MessageInfo messageInfo;
+        Hl7MessageInfo messageInfo;
         try
         {
-            messageInfo = Services.Hl7Parser.ParseMessageInfo(SenderMessageTextBox.Text);
+            messageInfo = Hl7Parser.ParseMessageInfo(SenderMessageTextBox.Text);
         }
         catch (Exception exception)
         {
@@ -656,7 +656,7 @@ public partial class MainWindow : Window
             EncodingName = GetComboBoxValue(SenderEncodingComboBox, "UTF-8"),
             MessageType = FormatMessageType(messageInfo),
             ControlId = messageInfo.MessageControlId,
-            RawMessage = Services.Hl7Parser.Normalize(SenderMessageTextBox.Text),
+            RawMessage = Hl7Parser.Normalize(SenderMessageTextBox.Text),
             Status = repeated ? "Wiederholung wird gesendet" : "Wird gesendet"
         };
         // The history entry is added with a pending status before the await and then changed in
@@ -1954,7 +1954,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private static string FormatMessageType(HL7MllpTool.Models.Hl7MessageInfo info)
+    private static string FormatMessageType(Hl7MessageInfo info)
     {
         if (info == null)
         {
@@ -1981,7 +1981,7 @@ public partial class MainWindow : Window
             return string.Empty;
         }
 
-        string[] segments = Services.Hl7Parser.Normalize(acknowledgement).Split(new[] { '\r' }, StringSplitOptions.RemoveEmptyEntries);
+        string[] segments = Hl7Parser.Normalize(acknowledgement).Split(new[] { '\r' }, StringSplitOptions.RemoveEmptyEntries);
 
         foreach (string segment in segments)
         {
@@ -2436,7 +2436,7 @@ public partial class MainWindow : Window
     {
         string result = string.IsNullOrWhiteSpace(value) ? "HL7-Profile" : value.Trim();
 
-        foreach (char invalidCharacter in System.IO.Path.GetInvalidFileNameChars())
+        foreach (char invalidCharacter in Path.GetInvalidFileNameChars())
         {
             result = result.Replace(invalidCharacter, '_');
         }
@@ -2720,7 +2720,7 @@ public partial class MainWindow : Window
 
         try
         {
-            string updated = Services.Hl7DocumentEditor.ReplaceFieldValue(_analyzerDocument, _analyzerSelectedField, newValue);
+            string updated = Hl7DocumentEditor.ReplaceFieldValue(_analyzerDocument, _analyzerSelectedField, newValue);
             // The field is found again by segment name, occurrence and number after the parse.
             // Objects from the old document are no longer valid once SetAnalyzerMessage has run.
             SetAnalyzerMessage(updated, new FieldSelectionKey(segmentName, occurrence, fieldNumber));
@@ -2744,7 +2744,7 @@ public partial class MainWindow : Window
         AnalyzerComponentsGrid.CommitEdit(System.Windows.Controls.DataGridEditingUnit.Cell, true);
         AnalyzerComponentsGrid.CommitEdit(System.Windows.Controls.DataGridEditingUnit.Row, true);
 
-        string newValue = Services.Hl7DocumentEditor.BuildValueFromComponentRows(
+        string newValue = Hl7DocumentEditor.BuildValueFromComponentRows(
             _analyzerComponentRows,
             _analyzerDocument.ComponentSeparator,
             _analyzerDocument.RepetitionSeparator);
