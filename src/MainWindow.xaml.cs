@@ -373,8 +373,7 @@ public partial class MainWindow : Window
         _settings.ProxyTargetPort = ParseIntOrDefault(ProxyTargetPortTextBox.Text, 2575);
         _settings.ProxyTimeoutSeconds = Math.Max(1, ParseIntOrDefault(ProxyTimeoutTextBox.Text, 10));
         _settings.ProxyEncoding = GetComboBoxValue(ProxyEncodingComboBox, "UTF-8");
-        Hl7ValidationProfile? selectedProfile = GetSelectedValidationProfile();
-        _settings.SelectedValidationProfileId = selectedProfile?.Id ?? string.Empty;
+        _settings.SelectedValidationProfileId = GetSelectedValidationProfile()?.Id ?? string.Empty;
 
         _settingsService.Save(_settings);
     }
@@ -436,9 +435,7 @@ public partial class MainWindow : Window
         SaveValidationProfileEditor(_profileEditorCurrent);
         _hl7ValidationProfileService.Save(_validationProfiles);
         ValidationProfilesGrid.Items.Refresh();
-        var selectedProfile = GetSelectedValidationProfile();
-        string selectedId = selectedProfile?.Id ?? string.Empty;
-        RefreshValidationProfileChoices(selectedId);
+        RefreshValidationProfileChoices(GetSelectedValidationProfile()?.Id ?? string.Empty);
     }
 
     /// <summary>
@@ -2120,11 +2117,9 @@ public partial class MainWindow : Window
             return;
         }
 
-        var selectedProfile = GetSelectedValidationProfile();
-
         if (_settings != null)
         {
-            _settings.SelectedValidationProfileId = selectedProfile?.Id ?? string.Empty;
+            _settings.SelectedValidationProfileId = GetSelectedValidationProfile()?.Id ?? string.Empty;
         }
 
         if (_analyzerDocument != null && !string.IsNullOrWhiteSpace(GetAnalyzerText()))

@@ -10,7 +10,7 @@ namespace HL7MllpTool.Dialogs
 
             VersionTextBlock.Text = $"Version {GetApplicationVersion()}";
             CopyrightTextBlock.Text = $"Lizenz: {ApplicationLicense.LicenceIndication}\n{ApplicationLicense.Copyright}";
-            RuntimeTextBlock.Text = $"{".NET " + System.Environment.Version} · WPF · Windows";
+            RuntimeTextBlock.Text = $".NET {System.Environment.Version} · WPF · Windows";
         }
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)

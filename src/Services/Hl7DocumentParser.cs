@@ -192,9 +192,7 @@ public sealed class Hl7DocumentParser
         if (string.Equals(segment.Name, "MSH", StringComparison.Ordinal))
         {
             AddField(document, segment, 1, document.FieldSeparator.ToString(), 3, 1, synthetic: true);
-            int valueStart = 4;
-            int firstFieldNumber = 2;
-            ParseDelimitedFields(document, segment, valueStart, firstFieldNumber);
+            ParseDelimitedFields(document, segment, valueStart: 4, firstFieldNumber: 2);
             return;
         }
 

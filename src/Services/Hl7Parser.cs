@@ -47,8 +47,7 @@ public static class Hl7Parser
 
         string encoding = GetField(fields, 1, @"^~\&");
         char componentSeparator = encoding.Length > 0 ? encoding[0] : '^';
-        string messageTypeParts = GetField(fields, 8);
-        string[] typeParts = messageTypeParts.Split(componentSeparator);
+        string[] typeParts = GetField(fields, 8).Split(componentSeparator);
 
         return new Hl7MessageInfo
         {
