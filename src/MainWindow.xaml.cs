@@ -37,7 +37,7 @@ public partial class MainWindow : Window
     private readonly HistoryService _historyService = new HistoryService();
     private CancellationTokenSource? _sendCancellationTokenSource;
     private AppSettings _settings = null!;
-    private bool _isClosingAfterListenerStop;
+    private bool _isClosingAfterServersStopped;
     private readonly ObservableCollection<Hl7ValidationIssue> _analyzerIssues = new ObservableCollection<Hl7ValidationIssue>();
     private readonly ObservableCollection<Hl7ValidationIssue> _validationIssues = new ObservableCollection<Hl7ValidationIssue>();
     private readonly ObservableCollection<Hl7SearchResult> _analyzerSearchResults = new ObservableCollection<Hl7SearchResult>();
@@ -1915,7 +1915,7 @@ public partial class MainWindow : Window
     /// </summary>
     private async void Window_Closing(object? sender, CancelEventArgs e)
     {
-        if (_isClosingAfterListenerStop)
+        if (_isClosingAfterServersStopped)
         {
             return;
         }
@@ -1946,7 +1946,7 @@ public partial class MainWindow : Window
             await StopProxyAsync();
             // The flag is set only after both stops have finished, so the re-entrant Close cannot
             // skip a shutdown that is still running.
-            _isClosingAfterListenerStop = true;
+            _isClosingAfterServersStopped = true;
             Close();
         }
     }
@@ -3231,9 +3231,9 @@ public partial class MainWindow : Window
             return offset == start;
         }
 
-        // For start 4 and length 3, offsets 4 to 7 are inside. Offset 7 is also the start of a
-        // next element at 8 only after a separator, so a bordering separator position counts for
-        // the earlier element.
+        // For start 4 and length 3, offsets 4 to 7 are inside. Offset 7 is the separator before
+        // the next element, which starts at 8, so a separator position between two elements counts
+        // for the earlier one.
         return offset >= start && offset <= start + length;
     }
 

@@ -22,11 +22,11 @@ namespace HL7MllpTool.Services
             var enc = string.IsNullOrEmpty(info.EncodingCharacters) ? "^~\\&" : info.EncodingCharacters;
             // The first encoding character is the component separator that joins ACK with the
             // trigger event, for example ACK^A01.
-            var cc = enc.Substring(0, 1);
+            var componentSeparator = enc.Substring(0, 1);
 
             var messageType = string.IsNullOrEmpty(info.TriggerEvent)
                 ? "ACK"
-                : "ACK" + cc + info.TriggerEvent;
+                : "ACK" + componentSeparator + info.TriggerEvent;
 
             var controlId = "ACK-" + Guid.NewGuid().ToString("N").Substring(0, 12).ToUpperInvariant();
             var timestamp = DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
